@@ -12,7 +12,6 @@ namespace DataAccessLayer
     using CommonLayer.Variables;
     using CommonLayer.UserAccount;
     using CommonLayer.Enums;
-    using CommonLayer.RollCall;
     #endregion
 
     /// <summary>
@@ -149,12 +148,12 @@ namespace DataAccessLayer
 
             try
             {
-                string ss = CL_Tools.Encrypt1(CL_Variable.MainUser.NewPassword.Trim());
+                string ss = CL_Tools.Encrypt1(pass.Trim());
 
-                result = (!CL_Variable.MainUser.NewPassword.Trim().Equals(string.Empty))
-                              ? ss + "*" + CL_Tools.Encrypt(CL_Variable.MainUser.NewPassword.Trim(), ss) : string.Empty;
+                result = (!pass.Trim().Equals(string.Empty))
+                              ? ss + "*" + CL_Tools.Encrypt(pass.Trim(), ss) : string.Empty;
             }
-            catch { result = CL_Variable.MainUser.NewPassword.Trim(); }
+            catch { result = pass.Trim(); }
 
             return result;
         }
