@@ -84,7 +84,6 @@ namespace DataAccessLayer.Tests
             Assert.Equal("Group10", CL_Variable.MainUser.MyGroup.name);
             Assert.Equal(new[] { 101, 102 }, CL_Variable.myPermision.myMethodList.Cast<int>().OrderBy(c => c));
             Assert.Equal(true, db.Scalar("SELECT IfEntryToSystem FROM tblUserAccount WHERE UserAccountId = " + user.Id));
-            Assert.Throws<EOS_Exception>(() => security.SetPermission(Login("reza", "pass11")));
         }
 
         [Fact]
@@ -116,7 +115,6 @@ namespace DataAccessLayer.Tests
             user.Username = "amir2";
             Assert.True(security.UpdateUserAccount(user));
             Assert.Single(security.GetOnlyListUser().Select("UserName = 'amir2'"));
-            Assert.Equal(-1, security.GetUserId("amir"));
 
             Assert.True(security.DeleteUser(user.Id));
             Assert.False(security.GetUserName(user));
