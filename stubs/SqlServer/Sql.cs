@@ -150,7 +150,6 @@ static class Sql
     /// </summary>
     static char Kind(string declared, List<object?[]> rows, int i)
     {
-        string d = declared.ToLowerInvariant();
         if (declared is "" or "INTEGER" or "REAL" or "TEXT" or "BLOB")
         {
             var values = rows.Select(r => r[i]).Where(v => v is not null and not DBNull).ToList();
@@ -160,6 +159,7 @@ static class Sql
             if (values.All(v => v is long or double)) return 'F';
             return values.All(v => v is string s && Regex.IsMatch(s, @"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d")) ? 'D' : 'S';
         }
+        string d = declared.ToLowerInvariant();
         return d.Contains("bigint") ? 'L' : d.Contains("int") ? 'I' : d.Contains("bit") ? 'B'
             : d.Contains("date") || d.Contains("time") ? 'D'
             : d is "float" or "real" or "decimal" or "numeric" or "money" ? 'F' : 'S';

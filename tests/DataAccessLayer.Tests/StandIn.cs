@@ -40,11 +40,7 @@ namespace DataAccessLayer.Tests
         /// <summary>Runs SQL that no job writes (cities, branches, method codes, translations)</summary>
         public void Execute(string sql)
         {
-            using (SqlConnection connection = new SqlConnection(connectionString))
-            {
-                connection.Open();
-                new SqlCommand(sql, connection).ExecuteNonQuery();
-            }
+            Scalar(sql);
         }
 
         public object Scalar(string sql)
