@@ -82,10 +82,10 @@ namespace DataAccessLayer
                 #endregion
 
                 DataTable mytbl = DLGeneral.sp_ExecuteSqlScalar("sp_SetPermission", myPar);
+                CL_Variable.myPermision.myMethodList = new ArrayList();
                 if (mytbl != null && mytbl.DefaultView.Count > 0)
                 {
 
-                    CL_Variable.myPermision.myMethodList = new ArrayList();
                     foreach (DataRow dr in mytbl.Rows)
                         CL_Variable.myPermision.myMethodList.Add(Convert.ToInt32
                             (dr["MethodCode"].ToString()));

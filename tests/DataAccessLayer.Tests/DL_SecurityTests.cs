@@ -84,6 +84,11 @@ namespace DataAccessLayer.Tests
             Assert.Equal("Group10", CL_Variable.MainUser.MyGroup.name);
             Assert.Equal(new[] { 101, 102 }, CL_Variable.myPermision.myMethodList.Cast<int>().OrderBy(c => c));
             Assert.Equal(true, db.Scalar("SELECT IfEntryToSystem FROM tblUserAccount WHERE UserAccountId = " + user.Id));
+
+            AddGroup(11);
+            AddUser("kamran", "pass11", 11);
+            security.SetPermission(Login("kamran", "pass11"));
+            Assert.Empty(CL_Variable.myPermision.myMethodList);
         }
 
         [Fact]
