@@ -224,9 +224,9 @@ namespace DataAccessLayer
             try
             {
                 string sqlQuery = "SELECT UserAccountId FROM  tblUserAccount Where UserName = '" + (UserName ?? "").Replace("'", "''") + "'";
-                object objectStudentId = dl.ExecuteSqlScalar(sqlQuery);
-                if (objectStudentId != DBNull.Value)
-                    return Convert.ToInt32(objectStudentId);
+                object objectUserId = dl.ExecuteSqlScalar(sqlQuery);
+                if (objectUserId != DBNull.Value)
+                    return Convert.ToInt32(objectUserId);
                 else
                     return -1;
             }

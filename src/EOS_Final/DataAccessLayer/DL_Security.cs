@@ -113,13 +113,13 @@ namespace DataAccessLayer
             try
             {
                 string pas = string.Empty;
-                string ss;
+                string key;
                 try
                 {
-                    ss = CL_Tools.Encrypt1(CL_Variable.MainUser.NewPassword.Trim());
+                    key = CL_Tools.Encrypt1(CL_Variable.MainUser.NewPassword.Trim());
 
                     pas = (!CL_Variable.MainUser.NewPassword.Trim().Equals(string.Empty))
-                                  ? ss + "*" + CL_Tools.Encrypt(CL_Variable.MainUser.NewPassword.Trim(), ss)
+                                  ? key + "*" + CL_Tools.Encrypt(CL_Variable.MainUser.NewPassword.Trim(), key)
                                   : string.Empty;
                 }
                 catch
@@ -148,10 +148,10 @@ namespace DataAccessLayer
 
             try
             {
-                string ss = CL_Tools.Encrypt1(pass.Trim());
+                string key = CL_Tools.Encrypt1(pass.Trim());
 
                 result = (!pass.Trim().Equals(string.Empty))
-                              ? ss + "*" + CL_Tools.Encrypt(pass.Trim(), ss) : string.Empty;
+                              ? key + "*" + CL_Tools.Encrypt(pass.Trim(), key) : string.Empty;
             }
             catch { result = pass.Trim(); }
 
@@ -194,10 +194,10 @@ namespace DataAccessLayer
                 myPar[1].Type = SqlDbType.NVarChar;
                 try
                 {
-                    string ss = CL_Tools.Encrypt1(myUserAccount.Password.Trim());
+                    string key = CL_Tools.Encrypt1(myUserAccount.Password.Trim());
 
                     myPar[1].Value = (!myUserAccount.Password.Trim().Equals(string.Empty))
-                                          ? ss + "*" + CL_Tools.Encrypt(myUserAccount.Password.Trim(), ss)
+                                          ? key + "*" + CL_Tools.Encrypt(myUserAccount.Password.Trim(), key)
                                           : string.Empty;
                 }
                 catch { myPar[1].Value = myUserAccount.Password.Trim(); }
@@ -1026,7 +1026,7 @@ namespace DataAccessLayer
             DataTable DTMessages;
             int LanCode;
             SqlParamStruct[] Sp;
-            string admin;
+            string translate;
 
             LanCode = Convert.ToInt16(CommonLayer.Classes.AllSetting.Language.ToString());
             Sp = sqlPar.GetInstance(2);
@@ -1047,45 +1047,45 @@ namespace DataAccessLayer
                 if (DTMessages == null)
                     return;
 
-                admin = "";
+                translate = "";
 
                 foreach (DataRow inrow in DTMessages.Rows)
                 {
-                    admin = CL_TString.RetStr(inrow["translate"].ToString().Trim(), "");
+                    translate = CL_TString.RetStr(inrow["translate"].ToString().Trim(), "");
 
-                    if (admin != "")
+                    if (translate != "")
                     {
                         switch (inrow["name"].ToString().Trim())
                         {
                             case "dlseccantupdate":
-                                clvp.Dlseccantupdate = admin;
+                                clvp.Dlseccantupdate = translate;
                                 break;
                             case "dlseccantdelgroup":
-                                clvp.Dlseccantdelgroup = admin;
+                                clvp.Dlseccantdelgroup = translate;
                                 break;
                             case "dlsecbcisuseringroup":
-                                clvp.Dlsecbcisuseringroup = admin;
+                                clvp.Dlsecbcisuseringroup = translate;
                                 break;
                             case "dlsecannteditgroup":
-                                clvp.Dlsecannteditgroup = admin;
+                                clvp.Dlsecannteditgroup = translate;
                                 break;
                             case "dlsecisnot":
-                                clvp.Dlsecisnot = admin;
+                                clvp.Dlsecisnot = translate;
                                 break;
                             case "dlseccannot":
-                                clvp.Dlseccannot = admin;
+                                clvp.Dlseccannot = translate;
                                 break;
                             case "dlsecrepgroup":
-                                clvp.Dlsecrepgroup = admin;
+                                clvp.Dlsecrepgroup = translate;
                                 break;
                             case "dlsecinvaliduserinfo":
-                                clvp.Dlsecinvaliduserinfo = admin;
+                                clvp.Dlsecinvaliduserinfo = translate;
                                 break;
                             case "dlsecrepuserCode":
-                                clvp.DlsecrepuserCode = admin;
+                                clvp.DlsecrepuserCode = translate;
                                 break;
                             case "dlseccannotdeluser":
-                                clvp.Dlseccannotdeluser = admin;
+                                clvp.Dlseccannotdeluser = translate;
                                 break;
 
 
@@ -1094,7 +1094,7 @@ namespace DataAccessLayer
 
                     }
 
-                    admin = "";
+                    translate = "";
 
                 }
 
