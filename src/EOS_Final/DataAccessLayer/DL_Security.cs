@@ -1029,7 +1029,6 @@ namespace DataAccessLayer
             string translate;
 
             LanCode = Convert.ToInt16(CommonLayer.Classes.AllSetting.Language.ToString());
-            Sp = sqlPar.GetInstance(2);
 
             Sp = sqlPar.GetInstance(2);
             Sp[0].Name = "@LanCode";
