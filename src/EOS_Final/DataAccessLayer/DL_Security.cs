@@ -105,7 +105,7 @@ namespace DataAccessLayer
         }//end of SetPermission
 
         /// <summary>
-        /// ب/ر‌وز‌رسا‌نی‌کاربر‌جا‌ری‌در‌سه‌نه‌نره‌
+        /// بروزرسانی کاربر جاری
         /// </summary>
         /// <param name="myUserAccount"></param>
         public void UpdateLogin(CL_UserAccount myUserAccount)
@@ -260,7 +260,7 @@ namespace DataAccessLayer
         }//end of SetUserLogin
 
         /// <summary>
-        /// ب/ر‌ر‌س‌ی‌ه‌م‌س‌ا‌ن‌ت‌ا‌م‌م‌ا‌ل‌ع‌م‌ا‌ک‌ر‌و‌
+        /// بررسی وجود نام کاربر
         /// </summary>
         /// <param name="myUserAccount"></param>
         /// <returns></returns>
@@ -298,7 +298,7 @@ namespace DataAccessLayer
 
 
         /// <summary>
-        /// a/د‌ه‌ک‌ا‌ر‌ب‌ر‌د‌ه‌ج‌د‌و‌ل‌ک‌ا‌ر‌ب‌ر‌ا‌ن‌ج‌د‌ی‌د
+        /// اضافه کردن کاربر جدید به جدول کاربران
         /// </summary>
         /// <param name="myUserAccount"></param>
         /// <returns></returns>
@@ -346,7 +346,7 @@ namespace DataAccessLayer
         }//end of AddUser
 
         /// <summary>
-        /// d/ح‌ذ‌ف‌ک‌ا‌ر‌ب‌ر‌
+        /// حذف کاربر
         /// </summary>
         /// <param name="myId"></param>
         /// <returns></returns>
@@ -386,7 +386,7 @@ namespace DataAccessLayer
         }//end of DeleteUser
 
         /// <summary>
-        /// u/ر‌و‌ز‌ر‌س‌ا‌ن‌ی‌ک‌ا‌ر‌ب‌ر‌
+        /// بروزرسانی کاربر
         /// </summary>
         /// <param name="myUserAccount"></param>
         /// <returns></returns>
@@ -438,7 +438,7 @@ namespace DataAccessLayer
         }//end of UpdateUserAccount
 
         /// <summary>
-        /// u/p/د‌س‌ت‌ر‌س‌ی‌ک‌ا‌ر‌ب‌ر‌
+        /// بروزرسانی دسترسی کاربر
         /// </summary>
         /// <param name="myDataTable"></param>
         /// <returns></returns>
@@ -569,7 +569,7 @@ namespace DataAccessLayer
         }//end of GetListUserForAccessCustomer
 
         /// <summary>
-        /// ا‌ط‌ا‌ع‌ا‌ت‌ک‌ا‌ر‌ب‌ر‌
+        /// اطلاعات کاربر
         /// </summary>
         /// <returns></returns>
         public DataTable GetOnlyListUser()
@@ -598,7 +598,7 @@ namespace DataAccessLayer
         }//end of GetOnlyListUser
 
         /// <summary>
-        /// ل‌ی‌س‌ت‌د‌س‌ت‌ر‌س‌ی‌ک‌ا‌ر‌ب‌ر‌
+        /// لیست دسترسی کاربر
         /// </summary>
         /// <param name="myId"></param>
         /// <returns></returns>
@@ -650,7 +650,7 @@ namespace DataAccessLayer
         }//end of GetPermissionUser
 
         /// <summary>
-        /// b/ر‌و‌ز‌ر‌س‌ا‌ن‌ی‌و‌ر‌و‌د‌ک‌ا‌ر‌ب‌ر‌
+        /// بروزرسانی ورود کاربر
         /// </summary>
         /// <param name="myState"></param>
         /// <returns></returns>
@@ -680,7 +680,7 @@ namespace DataAccessLayer
         #region Functions Public Groups
 
         /// <summary>
-        /// A/د‌ه‌گ‌ر‌و‌ه‌ج‌د‌و‌ل‌گ‌ر‌و‌ه‌ا‌ن‌ج‌د‌ی‌د‌ک‌ا‌ر‌ب‌ر‌ا‌ن‌
+        /// اضافه کردن گروه جدید به جدول گروه های کاربران
         /// </summary>
         /// <param name="myUserGroup"></param>
         /// <returns></returns>
@@ -731,7 +731,7 @@ namespace DataAccessLayer
         }//end of AddGroup
 
         /// <summary>
-        /// d/ح‌ذ‌ف‌گ‌ر‌و‌ه‌
+        /// حذف گروه
         /// </summary>
         /// <param name="myId"></param>
         /// <returns></returns>
@@ -772,7 +772,7 @@ namespace DataAccessLayer
         }//end of DeleteGroup
 
         /// <summary>
-        /// U/ر‌و‌ز‌ر‌س‌ا‌ن‌ی‌گ‌ر‌و‌ه‌
+        /// بروزرسانی گروه
         /// </summary>
         /// <param name="myGroup"></param>
         /// <returns></returns>
@@ -828,7 +828,7 @@ namespace DataAccessLayer
         }//end of UpdateGroup
 
         /// <summary>
-        /// u/p/د‌س‌ت‌ر‌س‌ی‌گ‌ر‌و‌ه‌
+        /// بروزرسانی دسترسی گروه
         /// </summary>
         /// <param name="myDataTable"></param>
         /// <returns></returns>
@@ -866,7 +866,7 @@ namespace DataAccessLayer
         }//end of UpdatePermissionGroup
 
         /// <summary>
-        /// ل‌ی‌س‌ت‌ا‌ط‌ا‌ع‌ا‌ت‌گ‌ر‌و‌ه‌
+        /// لیست اطلاعات گروه
         /// </summary>
         /// <returns></returns>
         public DataTable GetListGroupUser()
@@ -898,7 +898,7 @@ namespace DataAccessLayer
         }//end of GetListGroupUser
 
         /// <summary>
-        /// ل‌ی‌س‌ت‌ا‌ط‌ا‌ع‌ا‌ت‌گ‌ر‌و‌ه‌
+        /// لیست اطلاعات گروه
         /// </summary>
         /// <returns></returns>
         public DataTable GetOnlyGroup()
@@ -929,7 +929,7 @@ namespace DataAccessLayer
         }//end of GetOnlyGroup
 
         /// <summary>
-        /// ل‌ی‌س‌ت‌د‌س‌ت‌ر‌س‌ی‌گ‌ر‌و‌ه‌
+        /// لیست دسترسی گروه
         /// </summary>
         /// <param name="myId"></param>
         /// <returns></returns>
